@@ -173,7 +173,7 @@ namespace PrireRel.Communication
 
         private FirmwareLoadProgress Progress()
         {
-            var stage = phase == Phase.Load ? (flashTouched ? FirmwareLoadStage.Writing : FirmwareLoadStage.Starting) : FirmwareLoadStage.Checking;
+            var stage = phase == Phase.Load ? (flashTouched ? FirmwareLoadStage.WritingFlash : FirmwareLoadStage.LoadingFlasher) : FirmwareLoadStage.Asking;
             // Example: 500 of 2000 lines gives 25. Math.Max guards against a division by zero.
             var percent = (int)(100L * nextRecord / System.Math.Max(1, file.Lines.Count));
             return new FirmwareLoadProgress(stage, percent, !flashTouched);
@@ -322,7 +322,7 @@ namespace PrireRel.Communication
             if (nextRecord >= file.Lines.Count)
                 return;
             // Sending the flasher's S7 record starts the flasher. From then on cancellation is
-            // ignored and failures report Interrupted instead of Failed.
+            // ignored and failures report FailedAfterFlash instead of FailedBeforeFlash.
             if (nextRecord == file.FlasherEnd)
             {
                 flashTouched = true;
@@ -388,7 +388,7 @@ namespace PrireRel.Communication
             if (result != null)
                 return;
             Log("Stopped: " + reason + ", after line " + nextRecord + " of " + file.Lines.Count);
-            Finish(flashTouched ? FirmwareLoadOutcome.Interrupted : FirmwareLoadOutcome.Failed, reason);
+            Finish(flashTouched ? FirmwareLoadOutcome.FailedAfterFlash : FirmwareLoadOutcome.FailedBeforeFlash, reason);
         }
 
         private void Finish(FirmwareLoadOutcome outcome, string reason)

@@ -112,7 +112,7 @@ namespace PrireRel.Communication
       return match.Success ? match.Groups["serial"].Value : null;
     }
 
-    private static readonly Regex SerialReply = new Regex(
+    internal static readonly Regex SerialReply = new Regex(
       "K1014\\.1=(?<serial>[0-9]{1,9})\\r");
 
     /// <summary>
