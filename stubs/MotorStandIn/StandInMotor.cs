@@ -141,11 +141,16 @@ namespace MotorStandIn {
         private void Accept(Socket client) {
             lock (gate) {
                 // a second client is closed at once while the first is still there
-                if (tcpClient != null && !(tcpClient.Poll(0, SelectMode.SelectRead) && tcpClient.Available == 0)) {
+                bool busy;
+                try {
+                    busy = tcpClient != null && !(tcpClient.Poll(0, SelectMode.SelectRead) && tcpClient.Available == 0);
+                } catch (ObjectDisposedException) {
+                    busy = false;
+                }
+                if (busy) {
                     client.Close();
                     return;
                 }
-                tcpClient?.Close();
                 tcpClient = client;
             }
             Run("tcp client", () => {
