@@ -1,4 +1,5 @@
-// The stand-in motor on its own (see StandInMotor.cs): its settings as name=value arguments, for example
+// A stand-in for a servo motor, a device this project does not have (StandInMotor.cs), run on its own: its
+// settings as name=value arguments, for example
 //   serial=4711 k37=10 version=RT3.14.11 address=10.250.0.2 unit=TCP tty=/tmp/motor/tty
 // It runs until it is stopped, and takes its serial cable with it.
 using System;
