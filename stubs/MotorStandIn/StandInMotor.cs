@@ -93,6 +93,8 @@ namespace MotorStandIn {
         // the serial cable goes: socat ends, and with it both ends of the pty pair
         public void CutCable() {
             try { socat?.Kill(); socat?.WaitForExit(); } catch { }
+            // killed, socat leaves its links behind
+            if (Tty != null) foreach (var link in new[] { Tty, Tty + ".motor" }) File.Delete(link);
         }
 
         public void Dispose() {
