@@ -298,12 +298,11 @@ namespace PrireRel.Communication {
             var names = installed.Where(p => !p.IsBluetooth).Select(p => p.Name).ToList();
             var results = ComPorts.ProbeAll(names, ProbeSerial, ComPorts.ProbeDeadlineMs, busyPorts);
             var finds = new List<ConnectionInformation>();
-            foreach (var name in names)
-                if (ComPorts.ReplacesEarlierFind(null, results[name])
-                    && finds.All(f => ComPorts.ReplacesEarlierFind(f.MotorSerialNo, results[name])))
-                    finds.Add(new ConnectionInformation {
-                        Type = "COM", COMPortNo = name, MotorSerialNo = results[name].Serial, Available = true
-                    });
+            foreach (var name in names) {
+                var result = results[name];
+                if (ComPorts.ReplacesEarlierFind(null, result) && finds.All(f => ComPorts.ReplacesEarlierFind(f.MotorSerialNo, result)))
+                    finds.Add(new ConnectionInformation { Type = "COM", COMPortNo = name, MotorSerialNo = result.Serial, Available = true });
+            }
 
             var searched = NetworkAdapters.Searchable(NetworkAdapters.Installed());
             var heard = searched.SelectMany(a => Discover(a.Ip.ToString())).ToList();

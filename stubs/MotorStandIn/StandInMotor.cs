@@ -52,7 +52,6 @@ namespace MotorStandIn {
         public int State { get { lock (gate) return state; } }
         public int Event { get { lock (gate) return eventCode; } }
         public int DirectMode { get { lock (gate) return directMode; } }
-        public int StreamMode { get { lock (gate) return streamMode; } }
 
         public void Start() {
             parameters[1014] = Serial;
@@ -71,7 +70,7 @@ namespace MotorStandIn {
                 var listener = new TcpListener(address, TextPort);
                 listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 listener.Start();
-                open.Add(Closing(listener.Stop));
+                open.Add(listener);
                 Run("tcp accept", () => { while (true) Accept(listener.AcceptSocket()); });
             }
             var direct = Udp(new IPEndPoint(address, DirectPort));
@@ -190,13 +189,6 @@ namespace MotorStandIn {
             }
         }
 
-        private static IDisposable Closing(Action close) => new Closer { Close = close };
-
-        private sealed class Closer : IDisposable {
-            public Action Close;
-            public void Dispose() => Close();
-        }
-
         private static void Run(string name, Action body) {
             new Thread(() => { try { body(); } catch { } }) { IsBackground = true, Name = "stand-in " + name }.Start();
         }
@@ -214,7 +206,7 @@ namespace MotorStandIn {
                 lock (gate) {
                     int end = unfinishedText.IndexOf('\r');
                     if (end < 0) break;
-                    command = unfinishedText.Substring(0, end).Trim('\n');
+                    command = unfinishedText.Substring(0, end);
                     unfinishedText = unfinishedText.Substring(end + 1);
                 }
                 answers.Append(Answer(command));
