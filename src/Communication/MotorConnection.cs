@@ -45,8 +45,9 @@ namespace PrireRel.Communication {
         private volatile StreamReplySplitter followSplitter;
         private volatile Action<byte[]> firmwareReceive;
         private string unfinished = "";
-        // 1 while the link is closed or lost, so a loss is reported once and a close raises nothing
-        private int shut = 1;
+        // the stream or socket of the open link, null while it is closed or lost, so a loss is reported
+        // once, only by the link it came on, and a close raises nothing
+        private object live;
         private bool connected;
         private int position;
         private int status;
@@ -127,9 +128,9 @@ namespace PrireRel.Communication {
                 udp.Bind(Local(LocalIP, TextPort));
                 udp.Connect(IPAddr, TextPort);
             }
-            shut = 0;
+            var link = live = (object)stream ?? udp;
             isConnected = true;
-            new Thread(Read) { IsBackground = true, Name = "Motor read " + Name }.Start();
+            new Thread(() => Read(link)) { IsBackground = true, Name = "Motor read " + Name }.Start();
             k37Read.Reset();
             Send("K37\r", 0);
             k37Read.Wait(AnswerWaitMs);
@@ -152,7 +153,7 @@ namespace PrireRel.Communication {
 
         // stops the follow, the polls and the link; raises no ConnectionLost
         public void Close() {
-            if (Interlocked.Exchange(ref shut, 1) == 1)
+            if (Interlocked.Exchange(ref live, null) == null)
                 return;
             Follower.Stop();
             isConnected = false;
@@ -170,7 +171,7 @@ namespace PrireRel.Communication {
                         stream.Write(data, 0, data.Length);
                 }
             } catch (Exception e) {
-                Lose(ConnectionLossKind.SendFailed, e);
+                Lose(ConnectionLossKind.SendFailed, e, live);
             }
         }
 
@@ -195,7 +196,8 @@ namespace PrireRel.Communication {
 
         internal void NoteFollowed(FollowReply reply) {
             Position = reply.Position;
-            Status = reply.Status;
+            // without the bits the info poll leaves out; over COM the Status is the Ux code, as the status poll's
+            Status = Type == "COM" ? reply.Status : reply.Status & ~InfoFrames.StatusOnlyBits;
         }
 
         public async Task<FirmwareLoadResult> LoadFirmwareAsync(FirmwareFile file, IProgress<FirmwareLoadProgress> progress,
@@ -216,19 +218,20 @@ namespace PrireRel.Communication {
 
         void IFirmwarePort.Detach() => firmwareReceive = null;
 
-        private void Read() {
+        // reads the link it was started on, the link's stream or socket
+        private void Read(object link) {
             var buffer = new byte[4096];
             try {
                 while (true) {
-                    int n = udp != null ? udp.Receive(buffer) : stream.Read(buffer, 0, buffer.Length);
+                    int n = link is Socket socket ? socket.Receive(buffer) : ((Stream)link).Read(buffer, 0, buffer.Length);
                     if (n == 0 && tcp != null) {
-                        Lose(ConnectionLossKind.ClosedByMotor, null);
+                        Lose(ConnectionLossKind.ClosedByMotor, null, link);
                         return;
                     }
                     Received(buffer.Take(n).ToArray());
                 }
             } catch (Exception e) {
-                Lose(serial != null ? ConnectionLossKind.PortClosed : ConnectionLossKind.ReadFailed, e);
+                Lose(serial != null ? ConnectionLossKind.PortClosed : ConnectionLossKind.ReadFailed, e, link);
             }
         }
 
@@ -262,8 +265,9 @@ namespace PrireRel.Communication {
             }
         }
 
-        private void Lose(ConnectionLossKind kind, Exception error) {
-            if (Interlocked.Exchange(ref shut, 1) == 1)
+        // a link that Close shut, or that was lost already, is not lost again
+        private void Lose(ConnectionLossKind kind, Exception error, object link) {
+            if (link == null || Interlocked.CompareExchange(ref live, null, link) != link)
                 return;
             var lost = traffic.LossOf(kind, error);
             isConnected = false;

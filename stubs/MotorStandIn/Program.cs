@@ -4,6 +4,7 @@
 // It runs until it is stopped, and takes its serial cable with it.
 using System;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace MotorStandIn {
@@ -22,6 +23,8 @@ namespace MotorStandIn {
             Console.WriteLine("stand-in motor " + motor.Serial + (motor.Address != null ? " at " + motor.Address + (motor.UdpUnit ? " (UDP unit)" : " (TCP unit)") : "")
                 + (motor.Tty != null ? ", serial cable at " + motor.Tty : ""));
             AppDomain.CurrentDomain.ProcessExit += (sender, e) => motor.Dispose();
+            // kill (SIGTERM) runs no ProcessExit: the cable goes then too
+            using var term = PosixSignalRegistration.Create(PosixSignal.SIGTERM, signal => motor.Dispose());
             Thread.Sleep(Timeout.Infinite);
         }
     }

@@ -63,6 +63,15 @@ namespace PrireRel.Tests {
             }
         }
 
+        [Theory]
+        [InlineData("TCP", 0xE001, 1)]
+        [InlineData("COM", -3, -3)]
+        public void AFollowedStatusIsThePolledOne(string unit, int replied, int shown) {
+            var link = new MotorConnection(new ConnectionInformation { Type = unit });
+            link.NoteFollowed(new FollowReply(0, 0, replied, System.DateTime.Now));
+            Assert.Equal(shown, link.Status);
+        }
+
         [Fact]
         public void FollowEndsWithTheLink() {
             FollowEndedEventArgs refused;

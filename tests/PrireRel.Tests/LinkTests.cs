@@ -18,6 +18,24 @@ namespace PrireRel.Tests {
             }
         }
 
+        [Fact]
+        public void AComLinkOpensAgainAfterClose() {
+            using (var motor = Bench.Motor("COM")) {
+                var link = Bench.Open(motor);
+                var losses = new List<ConnectionLostEventArgs>();
+                link.ConnectionLost += (s, e) => losses.Add(e);
+                for (int i = 0; i < 5; i++) {
+                    link.Close();
+                    link.Open();
+                    Assert.Equal("K1014.1=" + motor.Serial, Bench.Ask(link, "K1014\r", "K1014"));
+                }
+                Thread.Sleep(300);
+                Assert.Empty(losses);
+                Assert.True(link.isConnected);
+                link.Close();
+            }
+        }
+
         [Theory]
         [InlineData("TCP", ConnectionLossKind.ClosedByMotor)]
         [InlineData("COM", ConnectionLossKind.PortClosed)]
