@@ -48,7 +48,7 @@ namespace PrireRel.Communication
             var setup = FollowFrames.CsiFollowFrame(position, options, false);
             reply = Ask(setup);
             var deadline = System.DateTime.UtcNow.AddMilliseconds(ModeChangeWaitMs);
-            while (reply != null && reply.ModeDisplay != FollowFrames.ModeDynamicPosition && System.DateTime.UtcNow < deadline)
+            while ((reply == null || reply.ModeDisplay != FollowFrames.ModeDynamicPosition) && System.DateTime.UtcNow < deadline)
             {
                 System.Threading.Thread.Sleep(ResendMs);
                 reply = Ask(setup);

@@ -305,7 +305,7 @@ namespace PrireRel.Communication
             }
             else if (loadingFirmware && message.EndsWith("]", System.StringComparison.Ordinal))
             {
-                var checksum = System.Text.RegularExpressions.Regex.Match(message, @"\[(.*?)\]").Value;
+                var checksum = System.Text.RegularExpressions.Regex.Match(message, @"\[(.*?)\]").Groups[1].Value;
                 Log("Flash checksum " + checksum + ": the update is complete");
                 Finish(FirmwareLoadOutcome.Loaded, null);
                 // Checksum is set after Finish, because Finish is what creates result.

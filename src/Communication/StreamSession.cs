@@ -477,10 +477,21 @@ namespace PrireRel.Communication
                         if (this.count < this.frame.Length - 1)
                         {
                             this.frame[this.count++] = b;
-                            continue;
+                        }
+                        else if (this.count == this.frame.Length - 1)
+                        {
+                            // The frame is too long: it is counted as bad once, and the rest of it
+                            // is dropped up to its check byte.
+                            this.Bad++;
+                            this.count = this.frame.Length;
                         }
 
-                        this.Bad++;
+                        continue;
+                    }
+                    else if (this.count == this.frame.Length)
+                    {
+                        // The check byte ends the dropped frame. As outside a frame, a header
+                        // starts a new one.
                         this.count = 0;
                     }
                     else

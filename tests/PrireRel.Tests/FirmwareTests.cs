@@ -47,7 +47,7 @@ namespace PrireRel.Tests {
                 var result = link.LoadFirmwareAsync(file, stages, CancellationToken.None, null).Result;
                 Assert.Equal(FirmwareLoadOutcome.Loaded, result.Outcome);
                 Assert.True(result.FlashTouched);
-                Assert.Equal("[" + sum.ToString("X4") + "]", result.Checksum);
+                Assert.Equal(sum.ToString("X4"), result.Checksum);
                 Assert.Equal(result.LinesTotal, result.LinesSent);
                 Assert.Equal(new[] { FirmwareLoadStage.Asking, FirmwareLoadStage.LoadingFlasher, FirmwareLoadStage.WritingFlash }, stages.Seen);
                 link.Close();
