@@ -39,12 +39,12 @@ namespace PrireRel.Communication
 
     /// <summary>
     /// Whether a datagram is a reply of at least 33 bytes that is neither a
-    /// configuration reply nor of type 245.
+    /// configuration reply nor an info answer.
     /// </summary>
     internal static bool IsTransportReply(byte[] data, int length)
     {
       // At least 33 bytes, so byte 32 read by QueryIsUdp is inside the reply.
-      return length >= 33 && data[3] != ConfigurationReply && data[3] != 245;
+      return length >= 33 && data[3] != ConfigurationReply && data[3] != InfoFrames.AnswerId;
     }
 
     /// <summary>

@@ -12,8 +12,7 @@ namespace PrireRel.Communication
         internal const string NeedsFirmware = "a CM1-C needs firmware RT3.14.11B18 or later";
 
         /// <summary>
-        /// The Ux code for in position. The motor also answers an options frame it refuses with
-        /// this as its event.
+        /// The Ux code for in position.
         /// </summary>
         private const int UxInPosition = 8;
 
@@ -136,9 +135,7 @@ namespace PrireRel.Communication
                 return this.Refuse(FollowEnd.NoReply, "no answer after the options frame");
             }
 
-            // Here the event code is compared with the Ux constant, because the two values match
-            // for this refusal.
-            if (status.Event == UxInPosition)
+            if (status.Event == StreamReply.EventOptionsRefused)
             {
                 return this.Refuse(FollowEnd.Unsupported, "it refused the options frame (a mode it doesn't know)");
             }
@@ -156,18 +153,17 @@ namespace PrireRel.Communication
                 return this.Refuse(FollowEnd.NoReply, "no answer to the first data frame");
             }
 
-            // Event 1 means not ready, and event 2 means busy.
-            if (first.Event == 1)
+            if (first.Event == StreamReply.EventNotReady)
             {
                 return this.Refuse(FollowEnd.NotReady, "it isn't enabled and in position (Ux=" + first.Ux + ")");
             }
 
-            if (first.Event == 2)
+            if (first.Event == StreamReply.EventBusy)
             {
                 return this.Refuse(FollowEnd.Busy, "a bank, a move or homing is running");
             }
 
-            if (first.State != 1)
+            if (first.State != StreamReply.StateRun)
             {
                 return this.Refuse(FollowEnd.Unsupported, "the stream didn't start (state " + first.State + ", event " + first.Event + ")");
             }
@@ -186,7 +182,7 @@ namespace PrireRel.Communication
             int where = reply.Position;
             // Loops until Ux reports in position and state is 0. A Ux that is neither 0 nor in
             // position refuses at once.
-            while (reply.Ux != UxInPosition || reply.State != 0)
+            while (reply.Ux != UxInPosition || reply.State != StreamReply.StateIdle)
             {
                 if (reply.Ux != 0 && reply.Ux != UxInPosition)
                 {
@@ -298,12 +294,10 @@ namespace PrireRel.Communication
 
         internal override int StallMs
         {
-            // In speed mode the restatement comes after 300 ms instead of 1 s, probably because a
-            // stalled speed stream would keep the motor moving.
-            get => this.options.Mode == FollowMode.Speed ? StreamStallMsWhenSpeed : StillMs;
+            // A gap as long as the motor's own stream timeout, shorter in speed mode, restates the
+            // settings.
+            get => this.options.Mode == FollowMode.Speed ? FollowFrames.StreamTimeoutSpeedMs : FollowFrames.StreamTimeoutPositionMs;
         }
-
-        private const int StreamStallMsWhenSpeed = 300;
 
         internal override FollowEndedEventArgs Check()
         {
@@ -324,26 +318,26 @@ namespace PrireRel.Communication
             }
 
             this.Note(ReplyOf(reply, at));
-            if (reply.State == 1)
+            if (reply.State == StreamReply.StateRun)
             {
                 return null;
             }
 
-            // Any state other than 1 means the motor closed the stream itself, so End sends no
+            // Any state other than StateRun means the motor closed the stream itself, so End sends no
             // closing frame.
             this.MotorEnded = true;
             switch (reply.Event)
             {
-                case 4:
+                case StreamReply.EventTimeout:
                     return new FollowEndedEventArgs(FollowEnd.TimedOut, "no frame reached it for its timeout");
 
-                case 6:
+                case StreamReply.EventFree:
                     return new FollowEndedEventArgs(FollowEnd.Alarm, "an alarm, or ')', freed it");
 
-                case 5:
+                case StreamReply.EventStop:
                     return new FollowEndedEventArgs(FollowEnd.MotorStopped, "']' or its stop input stopped it");
 
-                case 7:
+                case StreamReply.EventMode:
                     return new FollowEndedEventArgs(FollowEnd.MotorStopped, "_MOP changed its mode");
 
                 default:
@@ -538,7 +532,7 @@ namespace PrireRel.Communication
                 return false;
             }
 
-            if (this.frame[0] == 248)
+            if (this.frame[0] == FollowFrames.HeaderReply)
             {
                 if (FollowFrames.TryStreamReply(this.frame, 0, out StreamReply reply))
                 {
@@ -548,10 +542,10 @@ namespace PrireRel.Communication
                 {
                     // A parse failure on a frame shorter than its known length counts as bad. A
                     // longer one may be a newer layout and counts as other.
-                    this.Rejected(length, 19);
+                    this.Rejected(length, FollowFrames.StreamReplyLength);
                 }
             }
-            else if (this.frame[0] == 249 && this.identified != null)
+            else if (this.frame[0] == FollowFrames.HeaderIdentifyReply && this.identified != null)
             {
                 if (FollowFrames.TryIdentifyReply(this.frame, 0, out IdentifyReply reply))
                 {
@@ -559,7 +553,7 @@ namespace PrireRel.Communication
                 }
                 else
                 {
-                    this.Rejected(length, 7);
+                    this.Rejected(length, FollowFrames.IdentifyReplyLength);
                 }
             }
             else
