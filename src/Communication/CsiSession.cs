@@ -27,7 +27,7 @@ namespace PrireRel.Communication
                 socket.Bind(new System.Net.IPEndPoint(System.Net.IPAddress.Any, 0));
             try
             {
-                socket.IOControl(unchecked((int)0x9800000C), new byte[] { 0 }, null);
+                socket.IOControl(InfoPortPoll.UdpConnectionReset, new byte[] { 0 }, null);
             }
             catch { }
         }
@@ -155,7 +155,7 @@ namespace PrireRel.Communication
 
         /// <summary>
         /// Set-up call: discard stale replies, send one frame, wait up to
-        /// 200 ms for an answer.
+        /// PositionFollower.AnswerWaitMs for an answer.
         /// </summary>
         private CsiReply Ask(byte[] frame)
         {
@@ -163,7 +163,7 @@ namespace PrireRel.Communication
             // frame's answer.
             Drain();
             Send(frame);
-            var deadline = System.DateTime.UtcNow.AddMilliseconds(200);
+            var deadline = System.DateTime.UtcNow.AddMilliseconds(PositionFollower.AnswerWaitMs);
             while (true)
             {
                 var left = (int)(deadline - System.DateTime.UtcNow).TotalMilliseconds;

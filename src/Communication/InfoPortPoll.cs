@@ -19,7 +19,7 @@ namespace PrireRel.Communication {
         internal const int RestartMs = 1000;
 
         // SIO_UDP_CONNRESET: with it off, an ICMP port unreachable does not fail the next receive
-        private const int UdpConnectionReset = -1744830452;
+        internal const int UdpConnectionReset = unchecked((int)0x9800000C);
 
         private readonly Socket socket;
         private readonly IPEndPoint motor;
@@ -204,7 +204,8 @@ namespace PrireRel.Communication {
             bool any = false;
             while (stop == null || !stop.IsSet) {
                 long wait = until - clock.ElapsedMilliseconds;
-                if (wait <= 0 || !socket.Poll((int)wait * RestartMs, SelectMode.SelectRead))
+                // Poll takes microseconds.
+                if (wait <= 0 || !socket.Poll((int)wait * 1000, SelectMode.SelectRead))
                     break;
                 InfoAnswer answer;
                 // A refused or foreign datagram is dropped, and waiting goes on until the
