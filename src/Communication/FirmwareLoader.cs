@@ -240,7 +240,7 @@ namespace PrireRel.Communication
                 if (Waiting.IsMatch(asked))
                 {
                     resumed = true;
-                    if (asked.Contains("Flash Module (rescue)"))
+                    if (asked.Contains(FirmwareFile.RescueBanner))
                         Resume("the rescue image");
                     else if (asked.Contains("ID1 :CM2v"))
                         Resume("an older firmware's Flash Module");
@@ -262,7 +262,7 @@ namespace PrireRel.Communication
             {
                 if (K20Answer.IsMatch(asked))
                     Resume("its firmware's Flash Module");
-                else if (asked.Contains("Flash Module (rescue)"))
+                else if (asked.Contains(FirmwareFile.RescueBanner))
                     Resume("the rescue image");
             }
         }
