@@ -138,7 +138,7 @@ namespace PrireRel.Communication
           WaitUntil(lastSentMs + lastDelayMs);
 
           string sending;
-          int remaining;
+          int percent;
           lock (gate)
           {
             // Clear or a finished job may have replaced current during the wait; the loop starts
@@ -160,7 +160,7 @@ namespace PrireRel.Communication
 
             var finished = job.Sent >= job.Text.Length;
             // The share of the job's text sent after this line, e.g. 5 of 20 characters gives 25.
-            remaining = finished
+            percent = finished
               ? 100
               : (int)Math.Round(100.0 * job.Sent / job.Text.Length);
             if (finished)
@@ -182,7 +182,7 @@ namespace PrireRel.Communication
 
           try
           {
-            progress(sending, remaining);
+            progress(sending, percent);
           }
           catch
           {

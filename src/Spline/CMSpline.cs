@@ -71,30 +71,29 @@ namespace PrireRel.Spline {
             // Guards the division by T below.
             if (T <= 0) return y1;
 
-            //dY
-            double i = y2 - y1;
-            double B = Slope(y1 - y0, i);
-            double a = Slope(i, y3 - y2);
-            // The cubic passes through y1 at x = 0 and y2 at x = 1, with slopes B and a there.
-            double a0 = B;
-            double a1 = 3 * i - 2 * B - a;
-            double a2 = B + a - 2 * i;
+            double dY = y2 - y1;
+            double m1 = Slope(y1 - y0, dY);
+            double m2 = Slope(dY, y3 - y2);
+            // The cubic passes through y1 at x = 0 and y2 at x = 1, with slopes m1 and m2 there.
+            double a0 = m1;
+            double a1 = 3 * dY - 2 * m1 - m2;
+            double a2 = m1 + m2 - 2 * dY;
 
             double x = (double)t / T;
             return y1 + ((a2 * x + a1) * x + a0) * x;
         }
 
         private static double Slope(double dA, double dB) {
-            double Slope = (dA + dB) / 2;
+            double slope = (dA + dB) / 2;
 
             //Monotonic limitation
-            double o = 3 * Math.Min(Math.Abs(dA), Math.Abs(dB));
+            double limit = 3 * Math.Min(Math.Abs(dA), Math.Abs(dB));
 
-            if (Slope > o)
-                return o;
-            else if (Slope < -o)
-                return -o;
-            return Slope;
+            if (slope > limit)
+                return limit;
+            else if (slope < -limit)
+                return -limit;
+            return slope;
         }
     }
 
