@@ -163,15 +163,13 @@ namespace PrireRel.Communication
           busy.Add(port);
         }
 
-        // Each task closes over its own copy of the port name.
-        var captured = port;
         // LongRunning, because a probe can sit out its whole deadline and
         // should not hold a thread pool worker meanwhile.
-        running[captured] = Task.Factory.StartNew(() =>
+        running[port] = Task.Factory.StartNew(() =>
         {
           try
           {
-            return probe(captured);
+            return probe(port);
           }
           catch
           {
@@ -182,7 +180,7 @@ namespace PrireRel.Communication
           {
             // Runs however the probe ends, so a port is freed for the next search even after a
             // timeout, once its probe returns.
-            lock (busy) busy.Remove(captured);
+            lock (busy) busy.Remove(port);
           }
         }, CancellationToken.None, TaskCreationOptions.LongRunning,
           TaskScheduler.Default);
@@ -193,10 +191,9 @@ namespace PrireRel.Communication
       if (running.Count > 0)
         try
         {
-          var tasks = running.Values.ToArray();
           // Returns after deadlineMs even with probes still running; those stay in busy until they
           // end.
-          Task.WaitAll(tasks, deadlineMs);
+          Task.WaitAll(running.Values.ToArray(), deadlineMs);
         }
         catch
         {

@@ -43,7 +43,7 @@ namespace PrireRel.Communication {
             // Only the error and its direct inner exception are searched; a SocketException nested
             // deeper gives null.
             var socket = (error as SocketException) ?? (error == null ? null : error.InnerException as SocketException);
-            return socket == null ? (SocketError?)null : socket.SocketErrorCode;
+            return socket == null ? null : socket.SocketErrorCode;
         }
 
         string KindText {

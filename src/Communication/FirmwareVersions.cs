@@ -13,7 +13,7 @@ namespace PrireRel.Communication {
         // whether a motor with this spline version can be followed; null for zero or below, read as unknown
         public static bool? CanFollow(int splineVersion) {
             // 0 or below gives null, 2 gives false, 3 and up give true.
-            return splineVersion <= 0 ? (bool?)null : splineVersion >= FollowVersion;
+            return splineVersion <= 0 ? null : splineVersion >= FollowVersion;
         }
 
         // the first RTx.y.z version found in a reply, with an optional Bn suffix

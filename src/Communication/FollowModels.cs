@@ -303,7 +303,7 @@ namespace PrireRel.Communication
                 FilterMs = o.FilterMs,
                 Relative = o.Relative,
                 StartWaitMs = o.StartWaitMs,
-                Source = now == null ? null : speed ? (Func<int>)(() => u.ToSpeedValue(now())) : () => u.ToMotorPosition(now()),
+                Source = now == null ? null : speed ? () => u.ToSpeedValue(now()) : () => u.ToMotorPosition(now()),
             };
         }
 
@@ -402,10 +402,9 @@ namespace PrireRel.Communication
             get => System.Threading.Volatile.Read(ref this.source);
             set
             {
-                Func<int> given = value;
                 // The source is wrapped only when there is a translation. The getter returns the
                 // wrapped function, not the one given.
-                System.Threading.Volatile.Write(ref this.source, given == null || this.units == null ? given : () => this.ToWire(given()));
+                System.Threading.Volatile.Write(ref this.source, value == null || this.units == null ? value : () => this.ToWire(value()));
             }
         }
 

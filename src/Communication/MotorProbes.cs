@@ -147,10 +147,10 @@ namespace PrireRel.Communication
         {
           // The route the operating system itself picks for this motor is
           // the adapter to hold the connection over.
-          var preferred = bestIndexFor.Invoke(copies[0].IPAddr);
+          var preferred = bestIndexFor(copies[0].IPAddr);
           if (preferred >= 0)
             foreach (var copy in copies)
-              if (indexOfLocal.Invoke(copy.LocalIP) == preferred)
+              if (indexOfLocal(copy.LocalIP) == preferred)
               {
                 chosen = copy;
                 break;

@@ -69,7 +69,7 @@ namespace PrireRel.Communication
 			return new ConnectionLostEventArgs(kind, error,
 				thread.Name ?? "thread " + thread.ManagedThreadId,
 				DateTime.Now,
-				received != 0 ? new DateTime(received) : (DateTime?) null,
+				received != 0 ? new DateTime(received) : null,
 				RecentSends());
 		}
 

@@ -212,8 +212,7 @@ namespace PrireRel.Communication
                 }
 
                 Thread.Sleep(InPositionPollMs);
-                DateTime at;
-                reply = this.Ask(FollowFrames.StreamStatus(), out at);
+                reply = this.Ask(FollowFrames.StreamStatus(), out _);
                 if (reply == null)
                 {
                     return this.Refuse(FollowEnd.NoReply, "no answer while waiting for it to be in position");
@@ -351,10 +350,9 @@ namespace PrireRel.Communication
             {
                 if (!this.MotorEnded)
                 {
-                    DateTime at;
                     // In speed mode the closing frame carries 0, so the motor stops rather than
                     // going on at the last speed.
-                    this.Ask(FollowFrames.StreamData(this.options.Mode == FollowMode.Speed ? 0 : target, true, true), out at);
+                    this.Ask(FollowFrames.StreamData(this.options.Mode == FollowMode.Speed ? 0 : target, true, true), out _);
                 }
             }
             catch
