@@ -108,7 +108,7 @@ namespace PrireRel.Communication
         /// </summary>
         private static FlasherKind Identify(System.Collections.Generic.IList<string> lines)
         {
-            var debug = new System.Collections.Generic.List<byte>();
+            var image = new System.Collections.Generic.List<byte>();
             long cursor = -1;
             for (int n = 1; n < lines.Count; n++)
             {
@@ -118,7 +118,7 @@ namespace PrireRel.Communication
                     bytes[i] = (byte)(HexDigit(line[2 + 2 * i]) * 16 + HexDigit(line[3 + 2 * i]));
                 if (line[1] == '7')
                 {
-                    if (System.Text.Encoding.ASCII.GetString(debug.ToArray()).Contains(RescueBanner))
+                    if (System.Text.Encoding.ASCII.GetString(image.ToArray()).Contains(RescueBanner))
                         return FlasherKind.IG3FLASH;
                     // The entry address is the four big-endian bytes after the count byte.
                     return (bytes[1] << 24 | bytes[2] << 16 | bytes[3] << 8 | bytes[4]) == unchecked((int)IG3SWAPAEntry) ? FlasherKind.IG3SWAPA : FlasherKind.Unknown;
@@ -131,11 +131,11 @@ namespace PrireRel.Communication
                     // A zero marks a gap between non-contiguous records, so text from separate
                     // regions never joins into a false banner match.
                     if (address != cursor)
-                        debug.Add(0);
+                        image.Add(0);
                     // Skips the count byte and four address bytes, and leaves out the trailing
                     // checksum.
                     for (int i = 5; i < bytes.Length - 1; i++)
-                        debug.Add(bytes[i]);
+                        image.Add(bytes[i]);
                     // The next contiguous address is this one plus the data length, which is the
                     // byte count minus 6 (count, address, checksum).
                     cursor = address + bytes.Length - 6;
