@@ -27,7 +27,7 @@ namespace PrireRel.Communication
                 socket.Bind(new System.Net.IPEndPoint(System.Net.IPAddress.Any, 0));
             try
             {
-                socket.IOControl(InfoPortPoll.UdpConnectionReset, new byte[] { 0 }, null);
+                socket.IOControl(UDPConnection.UdpConnectionReset, new byte[] { 0 }, null);
             }
             catch { }
         }

@@ -18,9 +18,6 @@ namespace PrireRel.Communication {
         // how long an answer that is not newer on the motor's clock is still refused
         internal const int RestartMs = 1000;
 
-        // SIO_UDP_CONNRESET: with it off, an ICMP port unreachable does not fail the next receive
-        internal const int UdpConnectionReset = unchecked((int)0x9800000C);
-
         private readonly Socket socket;
         private readonly IPEndPoint motor;
         // called from the worker's thread with each answer that Newer accepts
@@ -55,7 +52,7 @@ namespace PrireRel.Communication {
             if (!socket.IsBound)
                 socket.Bind(new IPEndPoint(IPAddress.Any, 0));
             try {
-                socket.IOControl(UdpConnectionReset, new byte[] { 0 }, null);
+                socket.IOControl(UDPConnection.UdpConnectionReset, new byte[] { 0 }, null);
             } catch {
                 // not worth stopping the polling for
             }

@@ -322,8 +322,8 @@ namespace PrireRel.Communication
                 return null;
             }
 
-            // Any state other than StateRun means the motor closed the stream itself, so End sends no
-            // closing frame.
+            // Any state other than StateRun means the motor closed the stream itself, so End sends
+            // no closing frame.
             this.MotorEnded = true;
             switch (reply.Event)
             {
